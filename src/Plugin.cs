@@ -1,7 +1,6 @@
 using BepInEx;
 using Jotunn.Configs;
 using Jotunn.Managers;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
