@@ -245,8 +245,7 @@ namespace AlvaNex
             instance.transform.localRotation = Quaternion.identity;
             instance.transform.localScale = Vector3.one;
 
-            Renderer[] renderers = functionalPrefab.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer renderer in renderers)
+            foreach (Renderer renderer in functionalPrefab.GetComponentsInChildren<Renderer>(true))
             {
                 // Hides every renderer the cloned floor piece brought along, keeping only the
                 // wagon model's, so the floor's colliders and Piece logic stay while only the
